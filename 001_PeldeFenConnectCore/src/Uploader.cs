@@ -171,7 +171,7 @@ namespace PeldeFen.Connect.Core
             var buffer = new byte[state.ChunkSize];
             using (var fs = new FileStream(state.FilePath!, FileMode.Open, FileAccess.Read, FileShare.Read, 81920, true))
             {
-                int conflicts = 0;
+                int conflicts = 0, failures = 0;
                 while (state.Confirmed < state.Size)
                 {
                     ct.ThrowIfCancellationRequested();
@@ -193,8 +193,21 @@ namespace PeldeFen.Connect.Core
                         // the offset just sent.
                         state.Confirmed = Math.Max(state.Confirmed, Math.Max(offset, received));
                         conflicts = 0;
+                        failures = 0;
                     }
-                    catch (PeldeFenConnectionException) { conflicts = 0; throw; }
+                    catch (PeldeFenConnectionException e)
+                    {
+                        // Verbinding weg: dezelfde chunk opnieuw vanaf wat het platform bevestigde, met een
+                        // verse verbinding. Blijft hij wegvallen, dan kan de gebruiker later hervatten.
+                        conflicts = 0;
+                        failures++;
+                        if (failures > _opt.MaxRetries) throw new UploadInterruptedException(state, e);
+                        var wait = _opt.RetryDelay(failures);
+                        _opt.OnNotice?.Invoke(Tx.F("upload.chunkRetry", FriendlyError.Message(e), failures, _opt.MaxRetries, (int)wait.TotalSeconds));
+                        _client.ResetConnections();
+                        await _opt.Delay(wait, ct).ConfigureAwait(false);
+                        continue;
+                    }
                     catch (PeldeFenApiException e)
                     {
                         // Uploadsessie onbekend of te oud (BE restart): opgeven.
