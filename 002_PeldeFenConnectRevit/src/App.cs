@@ -37,11 +37,11 @@ public sealed class App : IExternalApplication
 
         try
         {
-            var panel = app.CreateRibbonPanel(Tab.AddIns, "PeldeFen Connect");
+            var panel = app.CreateRibbonPanel(Tab.AddIns, RibbonLayout.PanelName);
             var assembly = Assembly.GetExecutingAssembly().Location;
 
             var publish = new PushButtonData(
-                "PeldeFenPublish",
+                RibbonLayout.PublishButton,
                 Tx.T("ribbon.publish"),
                 assembly,
                 typeof(PublishCommand).FullName!)
@@ -54,7 +54,7 @@ public sealed class App : IExternalApplication
 
             // The settings button uses AlwaysAvailable so it can be used with no model open.
             var settings = new PushButtonData(
-                "PeldeFenSettings",
+                RibbonLayout.SettingsButton,
                 Tx.T("ribbon.settings"),
                 assembly,
                 typeof(SettingsCommand).FullName!)

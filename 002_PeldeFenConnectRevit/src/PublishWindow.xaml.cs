@@ -94,6 +94,7 @@ public partial class PublishWindow : Window
     public PublishWindow(IPublishModel model, ConnectSettings settings)
     {
         InitializeComponent();
+        Logo.Source = Icons.Publish(40);
         _model = model;
         _settings = settings;
         _modelName = model.ModelName;
@@ -559,14 +560,14 @@ public partial class PublishWindow : Window
         }
         if (_closed) return;
 
-        // Stop means nothing changed since an earlier version, and Block means the coordinates
-        // were refused. Any other result goes on to the export.
+        // Unchanged means nothing changed since an earlier version, and Blocked means the
+        // coordinates were refused. Any other result goes on to the export.
         switch (PublishGate.Decide(ready, publishAnyway, overrideReason))
         {
-            case PublishGateResult.Stop:
+            case PublishGateResult.Unchanged:
                 ShowUnchanged(ready!.Unchanged, project.Id);
                 return;
-            case PublishGateResult.Block:
+            case PublishGateResult.Blocked:
                 ShowBlocked(ready!.Coordinates);
                 return;
         }

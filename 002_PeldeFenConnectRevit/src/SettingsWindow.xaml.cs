@@ -17,6 +17,7 @@ namespace PeldeFen.Connect.Revit
         public SettingsWindow(ConnectSettings settings, Boolean firstRun)
         {
             InitializeComponent();
+            Logo.Source = Icons.Publish(32);
             _settings = settings;
             _firstRun = firstRun;
 
