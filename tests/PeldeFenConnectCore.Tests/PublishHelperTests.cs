@@ -55,7 +55,7 @@ namespace PeldeFen.Connect.Core.Tests
             new Random(7).NextBytes(bytes);
             File.WriteAllBytes(ifc, bytes);
             long reported = 0;
-            var zip = IfcZip.Pack(ifc, new SyncProgress(n => reported = n), CancellationToken.None);
+            var zip = IfcZip.Pack(ifc, new SyncProgress<long>(n => reported = n), CancellationToken.None);
             Assert.Equal(Path.Combine(dir, "Toren A.ifczip"), zip);
             Assert.Equal(bytes.Length, reported);
             using (var archive = ZipFile.OpenRead(zip))
@@ -80,10 +80,10 @@ namespace PeldeFen.Connect.Core.Tests
     }
 
     /// <summary>Reports on the calling thread, unlike Progress&lt;T&gt;.</summary>
-    internal sealed class SyncProgress : IProgress<long>
+    internal sealed class SyncProgress<T> : IProgress<T>
     {
-        private readonly Action<long> _report;
-        public SyncProgress(Action<long> report) { _report = report; }
-        public void Report(long value) => _report(value);
+        private readonly Action<T> _report;
+        public SyncProgress(Action<T> report) { _report = report; }
+        public void Report(T value) => _report(value);
     }
 }
