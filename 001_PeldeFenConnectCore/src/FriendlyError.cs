@@ -8,8 +8,6 @@ namespace PeldeFen.Connect.Core
     {
         public static string Message(Exception exception)
         {
-            if (exception is AggregateException agg && agg.InnerExceptions.Count == 1)
-                exception = agg.InnerExceptions[0];
             if (exception is PeldeFenException)
                 return exception.Message;
             return Tx.F("error.unexpected", exception?.Message ?? "");

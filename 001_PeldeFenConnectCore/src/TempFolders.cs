@@ -6,7 +6,7 @@ namespace PeldeFen.Connect.Core
     // Tijdelijke mappen voor de export, onder een eigen PeldeFen-map in de tijdelijke map van de gebruiker.
     public static class TempFolders
     {
-        public static string Root => Path.Combine(Path.GetTempPath(), "PeldeFen");
+        private static string Root => Path.Combine(Path.GetTempPath(), "PeldeFen");
 
         public static TempFolder Create()
         {
@@ -35,7 +35,7 @@ namespace PeldeFen.Connect.Core
 
     public sealed class TempFolder : IDisposable
     {
-        public TempFolder(string path) { Path = path; }
+        internal TempFolder(string path) { Path = path; }
 
         public string Path { get; }
 
