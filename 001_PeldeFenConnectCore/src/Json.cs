@@ -16,7 +16,6 @@ namespace PeldeFen.Connect.Core
         /// </summary>
         public static string Serialize(object value)
         {
-            if (value == null) return "null";
             using (var stream = new MemoryStream())
             {
                 new DataContractJsonSerializer(value.GetType(), Settings).WriteObject(stream, value);

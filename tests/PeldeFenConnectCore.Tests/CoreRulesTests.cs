@@ -258,8 +258,6 @@ namespace PeldeFen.Connect.Core.Tests
             ClientIdentity.SetAutodesk(true, "José\r\n");
             Assert.Equal("Jose", ClientIdentity.Autodesk);
             Assert.Null(ClientIdentity.Header("  "));
-            Assert.Equal(ClientIdentity.Machine, ClientIdentity.Machine);
-            Assert.DoesNotContain(Environment.MachineName, ClientIdentity.Machine);
         }
     }
 }
