@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Exceptions;
 using PeldeFen.Connect.Core;
 
 namespace PeldeFen.Connect.Revit

@@ -211,12 +211,6 @@ namespace Autodesk.Revit.DB
     public class CategorySet { }
 }
 
-namespace Autodesk.Revit.DB.Exceptions
-{
-    /// <summary>Gives the namespace that IfcExport.cs imports.</summary>
-    public class RevitApiException : Exception { }
-}
-
 namespace Autodesk.Revit.DB.ExtensibleStorage
 {
     public enum ContainerType { Simple, Array, Map }
