@@ -318,6 +318,7 @@ internal sealed class ExportProgress : IDisposable
     private System.Windows.Threading.Dispatcher? _dispatcher;
     private System.Windows.Window? _window;
     private bool _closable;
+    private readonly object _gate = new();
     private readonly ManualResetEventSlim _ready = new(false);
 
     /// <summary>
@@ -335,8 +336,15 @@ internal sealed class ExportProgress : IDisposable
             try
             {
                 var window = Build(modelName, elements, expected, previous, start, owner);
-                _window = window;
-                _dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+                lock (_gate)
+                {
+                    // Dispose already ran while the window was being built: show nothing, so the
+                    // thread ends here.
+                    if (_closable)
+                        return;
+                    _window = window;
+                    _dispatcher = System.Windows.Threading.Dispatcher.CurrentDispatcher;
+                }
                 window.Show();
                 _ready.Set();
                 System.Windows.Threading.Dispatcher.Run();
@@ -527,9 +535,14 @@ internal sealed class ExportProgress : IDisposable
 
     public void Dispose()
     {
-        // _dispatcher stays null if the thread failed or had not yet reached this point within the
-        // wait; then there is nothing to close.
-        var dispatcher = _dispatcher;
+        // _dispatcher stays null if the thread failed or is still building the window; _closable
+        // then tells the thread to show nothing, and there is nothing to close.
+        System.Windows.Threading.Dispatcher? dispatcher;
+        lock (_gate)
+        {
+            _closable = true;
+            dispatcher = _dispatcher;
+        }
         if (dispatcher is null)
             return;
 
