@@ -508,8 +508,8 @@ public partial class PublishWindow : Window
         }
 
         var before = _settings.PrefsFor(_model.ModelKey);
-        var damper = ElementCheck.DropWarning(elements, before?.LastElements, before?.LastViewName);
-        var checks = new[] { damper, _levelWarning }
+        var dropWarning = ElementCheck.DropWarning(elements, before?.LastElements, before?.LastViewName);
+        var checks = new[] { dropWarning, _levelWarning }
             .Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
         // The question is skipped when publishing anyway. The default answer is No, so Enter or
         // closing the box cancels the publish.
@@ -544,14 +544,14 @@ public partial class PublishWindow : Window
         CloseButton.Content = Tx.T("common.cancel");
         ShowProgress(Tx.T("publish.checking"), null, "");
 
-        PublishCheckResponse? ready;
+        PublishCheckResponse? verdict;
         try
         {
             var client = _client!;
             var projectIdToCheck = project.Id;
             // The check runs with no cancellation token, so closing the window does not stop it.
             // The _closed test after the await keeps a closed window from moving on to the export.
-            ready = await RunInBackground(() => PublishGate.AskAsync(client, projectIdToCheck, meta, CancellationToken.None));
+            verdict = await RunInBackground(() => PublishGate.AskAsync(client, projectIdToCheck, meta, CancellationToken.None));
         }
         catch (PeldeFenException ex)
         {
@@ -562,19 +562,19 @@ public partial class PublishWindow : Window
 
         // Unchanged means nothing changed since an earlier version, and Blocked means the
         // coordinates were refused. Any other result goes on to the export.
-        switch (PublishGate.Decide(ready, publishAnyway, overrideReason))
+        switch (PublishGate.Decide(verdict, publishAnyway, overrideReason))
         {
             case PublishGateResult.Unchanged:
-                ShowUnchanged(ready!.Unchanged, project.Id);
+                ShowUnchanged(verdict!.Unchanged, project.Id);
                 return;
             case PublishGateResult.Blocked:
-                ShowBlocked(ready!.Coordinates);
+                ShowBlocked(verdict!.Coordinates);
                 return;
         }
 
         // Only a non-blocking coordinate message is shown. Passing null clears a notice left from
         // an earlier attempt.
-        ShowNotice(ready?.Coordinates is { Blocked: false } ? ready.Coordinates.Message : null);
+        ShowNotice(verdict?.Coordinates is { Blocked: false } ? verdict.Coordinates.Message : null);
 
         _projectId = project.Id;
         _settings.LastProjectId = project.Id;
@@ -608,7 +608,7 @@ public partial class PublishWindow : Window
         var began = DateTime.UtcNow;
         // Disposed in both the failure path and after success, so the progress indicator never
         // outlives the export.
-        var fysieke = ExportProgress.Show(_modelName, elements,
+        var progressWindow = ExportProgress.Show(_modelName, elements,
             ExportEstimate.Expected(elements, _settings.ExportSecondsPer1000), last,
             new System.Windows.Interop.WindowInteropHelper(this).Handle);
         IfcExportResult exported;
@@ -630,8 +630,8 @@ public partial class PublishWindow : Window
         }
         catch (Exception ex)
         {
-            fysieke?.Dispose();
-            fysieke = null;
+            progressWindow?.Dispose();
+            progressWindow = null;
             _busy = false;
             EndRun("fout");
             CloseButton.IsEnabled = true;
@@ -639,7 +639,7 @@ public partial class PublishWindow : Window
             ShowFailed(FriendlyError.Message(ex), Tx.T("common.back"), BackToForm, ex, "exporteren");
             return;
         }
-        fysieke?.Dispose();
+        progressWindow?.Dispose();
         CloseButton.IsEnabled = true;
 
         // The cancellation source only exists after the export, so the export cannot be cancelled.
@@ -700,10 +700,10 @@ public partial class PublishWindow : Window
                 : uploader.StartAsync(projectId, ifcPath, meta, ct));
             var upload = _upload;
             // Gaat het gewone IFC-bestand mee, dan is het zip-bestand overbodig, en andersom.
-            var shippedIsZip = string.Equals(upload.FilePath, Path.GetFullPath(ifcPath), StringComparison.OrdinalIgnoreCase);
-            if (shippedIsZip && zip != null)
+            var shippedIsIfc = string.Equals(upload.FilePath, Path.GetFullPath(ifcPath), StringComparison.OrdinalIgnoreCase);
+            if (shippedIsIfc && zip != null)
                 SizeInfo.Text = Tx.F("publish.sizeNoIfczip", WindowHelper.Size(ifcSize));
-            TryDeleteFile(shippedIsZip ? zip : ifcPath);
+            TryDeleteFile(shippedIsIfc ? zip : ifcPath);
             // Set only once the upload has started. RememberPublished stores these values after
             // completion, so a failed run never replaces the remembered count.
             _publishedElements = elements;
