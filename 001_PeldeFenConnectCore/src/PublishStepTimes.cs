@@ -13,7 +13,7 @@ namespace PeldeFen.Connect.Core
         /// <summary>
         /// One slot per entry in Names; a step's slot is at index step − 1.
         /// </summary>
-        private readonly double[] _seconds = new double[4];
+        private readonly double[] _seconds = new double[Names.Length];
         private int _current;
         private DateTime _since;
 

@@ -27,13 +27,13 @@ namespace PeldeFen.Connect.Core
         public static string Get(string lang, string key)
         {
             if (key == null) return "";
-            var l = Taal.Normalize(lang) ?? "nl";
+            var l = Taal.Normalize(lang) ?? Taal.Default;
             if (Table(l).TryGetValue(key, out var v)) return v;
-            if (l != "nl" && Table("nl").TryGetValue(key, out v)) return v;
+            if (l != Taal.Default && Table(Taal.Default).TryGetValue(key, out v)) return v;
             return key;
         }
 
-        public static IReadOnlyDictionary<string, string> Table(string lang) => Tables[Taal.Normalize(lang) ?? "nl"].Value;
+        public static IReadOnlyDictionary<string, string> Table(string lang) => Tables[Taal.Normalize(lang) ?? Taal.Default].Value;
 
         public static string ResourceName(string lang) => "PeldeFen.Connect.Core.Lang.Teksten." + lang + ".resx";
 

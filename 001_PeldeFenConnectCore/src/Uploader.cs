@@ -122,7 +122,6 @@ namespace PeldeFen.Connect.Core
                 Meta = meta
             }, ct).ConfigureAwait(false);
 
-            const long floor = 1L * 1024 * 1024;
             // Starts from the server's suggestion, else 64 MB. Each positive server limit and the
             // override can only lower it.
             var chunk = init.ChunkSize > 0 ? init.ChunkSize : MaxChunk;
@@ -131,7 +130,7 @@ namespace PeldeFen.Connect.Core
             chunk = _opt.ChunkSizeOverride is long o && o > 0 ? Math.Min(chunk, o) : chunk;
             // Rounds up to a whole MB, then clamps to 1–64 MB. Example: a server chunk of 10 MB, a
             // server max of 8 MB and an override of 2.5 MB give 2.5 MB, which rounds up to 3 MB.
-            chunk = Math.Max(floor, Math.Min(MaxChunk, (chunk + floor - 1) / floor * floor));
+            chunk = Math.Max(MB, Math.Min(MaxChunk, (chunk + MB - 1) / MB * MB));
 
             // Resumes at the server's received count, clamped to 0..Size.
             return new UploadState

@@ -79,7 +79,7 @@ namespace PeldeFen.Connect.Revit
                     if (path != null)
                         return new IfcExportResult { FilePath = path, Schema = VersionName(version),
                             ViewName = view != null ? view.Name : null,
-                            ConfigName = IfcConfigOption.Standard().Name, OnlyTriangulation = true };
+                            ConfigName = IfcConfigOption.StandardName, OnlyTriangulation = true };
                 }
                 catch (Exception ex) { last = ex; }
             }

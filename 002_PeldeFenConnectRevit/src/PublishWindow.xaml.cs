@@ -38,7 +38,7 @@ public partial class PublishWindow : Window
     /// The default is 1000 × 1,048,576 bytes. LoadAsync replaces it with the limit the server
     /// reports.
     /// </summary>
-    private long _maxUploadBytes = 1048576000;
+    private long _maxUploadBytes = Uploader.DefaultMaxFileBytes;
 
     private CancellationTokenSource? _cts;
     private Uploader? _uploader;
@@ -707,7 +707,7 @@ public partial class PublishWindow : Window
             // Set only once the upload has started. RememberPublished stores these values after
             // completion, so a failed run never replaces the remembered count.
             _publishedElements = elements;
-            _publishedView = view.IsWholeModel ? "*" : view.Name;
+            _publishedView = view.IsWholeModel ? ExportViewOption.WholeModelKey : view.Name;
         }
         catch (OperationCanceledException)
         {
@@ -783,8 +783,7 @@ public partial class PublishWindow : Window
                 EndRun("klaar");
                 CloseButton.Content = Tx.T("common.close");
                 ProgressPanel.Visibility = Visibility.Collapsed;
-                var unchangedOk = true;
-                var unchangedText = PublishResultText.Unchanged(complete, !string.IsNullOrWhiteSpace(CommentBox.Text), out unchangedOk);
+                var unchangedText = PublishResultText.Unchanged(complete, !string.IsNullOrWhiteSpace(CommentBox.Text), out var unchangedOk);
                 if (!unchangedOk) ConnectLog.Info("verwerken", "Waarschuwing van PeldeFen: " + complete.Version!.ContentWarning);
                 ShowMessage(unchangedText, unchangedOk);
                 SetPrimary(Tx.T("publish.openInPeldefen"), () => OpenUrlSafe(openUrl!));
@@ -966,7 +965,7 @@ public partial class PublishWindow : Window
 
     private void ShowBlocked(CoordinateCheck c)
     {
-        ConnectLog.Info("controle", $"Geblokkeerd: " + c.Message);
+        ConnectLog.Info("controle", "Geblokkeerd: " + c.Message);
         ProgressPanel.Visibility = Visibility.Collapsed;
         ShowMessage(c.CanOverride ? c.Message : c.Message + " " + Tx.T("publish.onlyAdminOverride"), false);
         CloseButton.Content = Tx.T("common.close");

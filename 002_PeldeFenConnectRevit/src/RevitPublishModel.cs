@@ -83,7 +83,7 @@ namespace PeldeFen.Connect.Revit
         /// </summary>
         public Int32 CountElements(ExportViewOption view)
         {
-            var key = view?.Key ?? "*";
+            var key = view?.Key ?? ExportViewOption.WholeModelKey;
             if (_counts.TryGetValue(key, out var cached)) return cached;
             var count = IfcExporter.CountElements(_doc, View(view));
             _counts[key] = count;
