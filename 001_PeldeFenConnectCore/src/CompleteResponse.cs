@@ -546,7 +546,7 @@ namespace PeldeFen.Connect.Core
         {
             // A missing key passes null, which fails to parse and gives null. A leading sign and
             // surrounding whitespace are accepted.
-            return int.TryParse(Get(key), NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : (int?)null;
+            return int.TryParse(Get(key), NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : null;
         }
 
         /// <summary>

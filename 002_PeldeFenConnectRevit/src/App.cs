@@ -626,7 +626,7 @@ internal sealed class RevitStatusBar
             buffer.Clear();
             // A message to a hung or busy window gives up after 200 ms; zero means failure or
             // timeout, and the read then returns null.
-            if (SendMessageTimeout(_bar, WM_GETTEXT, (nint)buffer.Capacity, buffer,
+            if (SendMessageTimeout(_bar, WM_GETTEXT, buffer.Capacity, buffer,
                     SMTO_ABORTIFHUNG | SMTO_BLOCK, 200, out _) != nint.Zero
                 && buffer.Length > 0)
                 return buffer.ToString();
