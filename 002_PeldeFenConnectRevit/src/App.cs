@@ -301,8 +301,8 @@ public sealed class SettingsCommand : IExternalCommand
 }
 
 /// <summary>
-/// Progress window while a model is being described: a bar with time elapsed, explicitly
-/// marked as reassuring that the window did not freeze.
+/// Progress window while a model is being exported: a bar with the time elapsed, so that it is
+/// clear Revit did not freeze.
 /// </summary>
 internal sealed class ExportProgress : IDisposable
 {

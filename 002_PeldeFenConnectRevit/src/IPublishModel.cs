@@ -4,13 +4,13 @@ using PeldeFen.Connect.Core;
 namespace PeldeFen.Connect.Revit;
 
 /// <summary>
-/// The read/export surface the submit and refresh commands use for the open
-/// document, keeping Revit types out of the cross-platform commands.
+/// The read/export surface that the publish window uses for the open
+/// document, keeping Revit types out of the window.
 /// </summary>
 public interface IPublishModel
 {
-    // The open project's name and freshness fingerprint, and the view/config/
-    // phase picker options.
+    // The open model's name and the key its remembered choices go under, and the
+    // view/config/phase picker options.
     string ModelName { get; }
     string ModelKey { get; }
     IList<ExportViewOption> Views { get; }

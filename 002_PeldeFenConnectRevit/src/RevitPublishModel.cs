@@ -8,9 +8,9 @@ using PeldeFen.Connect.Core;
 namespace PeldeFen.Connect.Revit
 {
     /// <summary>
-    /// Revit-kant van het bijwerk-scherm. Het scherm zelf kent geen Revit — het krijgt het netwerk-model, deze opties,
-    /// een voortgangs­teller en het verzoek "exporteer nu". Het lezen van het revit-bestand is gescheiden van het werk
-    /// daaraan, zodat een missend niveau of beeld niet het hele overzicht onbruikbaar maakt.
+    /// Revit-kant van het publicatievenster. Het venster zelf kent geen Revit — het krijgt de modelnaam, deze opties,
+    /// het aantal elementen en het verzoek "exporteer nu". Elk onderdeel van het model wordt apart gelezen, zodat een
+    /// onleesbaar niveau of overzicht niet het hele venster onbruikbaar maakt.
     /// </summary>
     public sealed class RevitPublishModel : IPublishModel
     {
