@@ -28,7 +28,7 @@ namespace PeldeFen.Connect.Core.Tests
             var root = AppContext.BaseDirectory;
             while (!File.Exists(Path.Combine(root, "PeldeFenConnect.sln"))) root = Path.GetDirectoryName(root);
             var calls = new Regex(@"Tx\.[TF]\(([^;]*)");
-            var read = new[] { "001_PeldeFenConnectCore", "002_PeldeFenConnectRevit" }
+            var read = new[] { "PeldeFenConnectCore", "PeldeFenConnectRevit" }
                 .SelectMany(d => Directory.GetFiles(Path.Combine(root, d), "*.cs", SearchOption.AllDirectories))
                 .SelectMany(f => calls.Matches(File.ReadAllText(f)).Cast<Match>())
                 .SelectMany(m => Regex.Matches(m.Groups[1].Value, "\"([a-z]+\\.[A-Za-z0-9]+)\"").Cast<Match>().Select(k => k.Groups[1].Value))
